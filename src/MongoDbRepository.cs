@@ -111,7 +111,7 @@ public partial class MongoDbRepository : IMongoDbRepository
     /// Queries the collection page-by-page with a raw BSON filter. Returns the page results and the
     /// total matching count (so the caller can show a total page count).
     /// </summary>
-    public async Task<(List<BsonDocument> Results, long TotalCount)> FindBsonPagedAsync(
+    public async Task<(List<BsonDocument> Items, long Total)> FindBsonPagedAsync(
         string collectionName,
         FilterDefinition<BsonDocument> filterDefinition,
         BsonDocument? projection,
@@ -1353,7 +1353,7 @@ public partial class MongoDbRepository : IMongoDbRepository
     /// <summary>
     /// Returns a page of matching entities together with the total matching count.
     /// </summary>
-    public async Task<(List<T> Results, long TotalCount)> FindPagedAsync<T>(
+    public async Task<(List<T> Items, long Total)> FindPagedAsync<T>(
         FilterDefinition<T> filterDefinition,
         int page,
         int pageSize,
@@ -1970,7 +1970,7 @@ public partial class MongoDbRepository : IMongoDbRepository
     /// Returns a page of matching documents projected with <paramref name="projection"/>, together with
     /// the total matching count.
     /// </summary>
-    public async Task<(List<TResult> Results, long TotalCount)> FindPagedWithProjectionAsync<T, TResult>(
+    public async Task<(List<TResult> Items, long Total)> FindPagedWithProjectionAsync<T, TResult>(
         FilterDefinition<T> filterDefinition,
         ProjectionDefinition<T, TResult> projection,
         int page,
@@ -2057,6 +2057,36 @@ public partial class MongoDbRepository : IMongoDbRepository
     {
         var results = await FindWithFieldsAsync(ToFilter(expression), fields, sort, applyRowLevelSecurity, cancellationToken).ConfigureAwait(false);
         return results.Count > 0 ? results[0] : default;
+    }
+
+    /// <summary>
+    /// Updates an <see cref="EntityBase"/> whose ItemId already exists, under the update permission
+    /// filter and with the same guard and stamping as the other updates; inserts anything else
+    /// through <see cref="InsertOneAsync{T}"/>. Returns <c>true</c> when it inserted.
+    /// </summary>
+    public async Task<bool> UpsertAsync<T>(
+        T entity,
+        bool? applyRowLevelSecurity = null,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(entity);
+
+        if (entity is EntityBase entityBase && !string.IsNullOrEmpty(entityBase.ItemId))
+        {
+            // Existence is checked without the row filter: a document the caller may not update
+            // must be left alone, not inserted again under the same id.
+            var byId = Builders<T>.Filter.Eq("_id", entityBase.ItemId);
+            var exists = await GetCollectionCore<T>().Find(byId).Limit(1).AnyAsync(cancellationToken).ConfigureAwait(false);
+            if (exists)
+            {
+                await UpdateOneAsync(byId, BuildUpdateFromEntity(entity), null, applyRowLevelSecurity, cancellationToken)
+                    .ConfigureAwait(false);
+                return false;
+            }
+        }
+
+        await InsertOneAsync(entity, cancellationToken).ConfigureAwait(false);
+        return true;
     }
 
     /// <summary>

@@ -113,7 +113,7 @@ public sealed class RepositoryQuery<T>
     /// </summary>
     private IFindFluent<T, T> Build()
     {
-        var find = _repository.FindQuery(SecuredFilter());
+        var find = _repository.FindQuery(SecuredFilter(), null);
         if (_sort is not null) find = find.Sort(_sort);
         // Skip is applied before Limit, so Skip(20).Take(10) returns items 21 to 30 of the sorted
         // result.

@@ -49,13 +49,13 @@ public class FieldSchemaProvider : IFieldSchemaProvider
         var descriptors = pending
             .OrderBy(field => field.FieldPath, StringComparer.Ordinal)
             .Select((field, index) => new FieldDescriptor(
-                FieldNumber: index,
+                Index: index,
                 FieldPath: field.FieldPath,
                 PropertyPath: field.PropertyPath,
                 MemberType: field.MemberType,
-                Classification: field.Classification,
+                DeclaredClassification: field.Classification,
                 AlwaysReadable: field.AlwaysReadable,
-                Inherited: field.Inherited))
+                InheritedClassification: field.Inherited))
             .ToList();
 
         return new FieldSchema(entityType, descriptors, truncated);

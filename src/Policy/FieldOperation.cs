@@ -9,4 +9,8 @@ public enum FieldOperation
     Read,
     Insert,
     Update,
+    /// <summary>
+    /// Granted beside Read by a column-permission token that names no operation suffix.
+    /// </summary>
+    Properties,
 }

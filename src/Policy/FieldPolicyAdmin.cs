@@ -448,7 +448,7 @@ public class FieldPolicyAdmin : IFieldPolicyAdmin
         {
             var origin = field.InheritedClassification
                 ? FieldClassificationOrigin.Inherited
-                : FieldClassificationOrigin.Declared;
+                : FieldClassificationOrigin.Code;
             return (field.DeclaredClassification, origin);
         }
 
@@ -732,7 +732,7 @@ public class FieldPolicyAdmin : IFieldPolicyAdmin
         // resolved path so two renderings of one column cannot both apply.
         var resolved = new Dictionary<string, string>(StringComparer.Ordinal);
 
-        foreach (var (rawFieldPath, classification) in document.Fields ?? [])
+        foreach (var (rawFieldPath, classification) in document.Fields ?? new Dictionary<string, string>())
         {
             var location = $"Fields[{rawFieldPath}]";
 
@@ -779,7 +779,7 @@ public class FieldPolicyAdmin : IFieldPolicyAdmin
             fields.Add((fieldPath, classification));
         }
 
-        foreach (var (classification, featureGrant) in document.Grants ?? [])
+        foreach (var (classification, featureGrant) in document.Grants ?? new Dictionary<string, EntityPolicyGrant>())
         {
             var location = $"Grants[{classification}]";
 

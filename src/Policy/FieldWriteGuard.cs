@@ -155,7 +155,7 @@ public class FieldWriteGuard : IFieldWriteGuard
 
         // Inserts have no strip option. Outside shadow mode a denied populated field always
         // throws, and the write-violation setting is not consulted.
-        if (_options.FieldSecurityMode == FieldSecurityPolicyMode.Shadow)
+        if (_options.FieldSecurityMode == FieldSecurityMode.Shadow)
         {
             LogShadow<T>(FieldOperation.Insert, denied);
             return;
@@ -194,7 +194,7 @@ public class FieldWriteGuard : IFieldWriteGuard
             return;
         }
 
-        if (_options.FieldSecurityMode == FieldSecurityPolicyMode.Shadow)
+        if (_options.FieldSecurityMode == FieldSecurityMode.Shadow)
         {
             LogShadow<T>(operation, denied);
             return;
@@ -215,13 +215,13 @@ public class FieldWriteGuard : IFieldWriteGuard
 
         // Shadow takes precedence over the write-violation setting: the update runs as the caller
         // wrote it.
-        if (_options.FieldSecurityMode == FieldSecurityPolicyMode.Shadow)
+        if (_options.FieldSecurityMode == FieldSecurityMode.Shadow)
         {
             LogShadow<T>(operation, distinct);
             return original;
         }
 
-        if (_options.WriteViolation == FieldSecurityWriteViolationAction.Deny)
+        if (_options.WriteViolation == FieldWriteViolationBehaviour.Throw)
         {
             throw new FieldSecurityViolationException(typeof(T), operation, distinct);
         }

@@ -42,7 +42,7 @@ public sealed class CreatePermissionGuard : ICreatePermissionGuard
 
         // Disabled mode, types outside EntityBase and unsecured types skip the check entirely,
         // with no settings read.
-        if (_options.CreatePermission == CreatePermissionMode.Disabled ||
+        if (_options.CreatePermission == CreatePermissionMode.Off ||
             !EntityPermissionFilter.IsPermissionedEntity(entityType) ||
             _options.IsUnsecured(entityType))
         {

@@ -6,21 +6,15 @@ using SeliseBlocks.Genesis.Framework.Infrastructure;
 namespace SeliseBlocks.Genesis.Framework;
 
 /// <summary>
-/// Hands out the context the host set for the current async flow; reading it before one is set
-/// throws, as an unauthenticated call would.
+/// Hands out the context the host set last; reading it before one is set throws, as an
+/// unauthenticated call would.
 /// </summary>
 public class SecurityContextProvider : ISecurityContextProvider
 {
-    private readonly AsyncLocal<SecurityContext?> _current = new();
-
-    public SecurityContext? Current
-    {
-        get => _current.Value;
-        set => _current.Value = value;
-    }
+    public SecurityContext? Current { get; set; }
 
     public SecurityContext GetSecurityContext() =>
-        _current.Value ?? throw new InvalidOperationException("No security context is set for this call.");
+        Current ?? throw new InvalidOperationException("No security context is set.");
 }
 
 /// <summary>

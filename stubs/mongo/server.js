@@ -184,8 +184,13 @@ function updateDocument(doc, update, arrayFilters, inserting) {
     return { doc: result, changed: true };
   }
   const { $setOnInsert, ...operators } = update;
-  if (inserting && $setOnInsert) operators.$set = { ...(operators.$set ?? {}), ...$setOnInsert };
   const copy = clone(doc);
+  if (inserting && $setOnInsert) {
+    // The new document takes its _id here: an update operator may not write _id.
+    const { _id, ...fields } = $setOnInsert;
+    if (_id !== undefined) copy._id = _id;
+    operators.$set = { ...(operators.$set ?? {}), ...fields };
+  }
   const changed = Object.keys(operators).length > 0 && applyUpdate(copy, operators, arrayFilters).length > 0;
   return { doc: copy, changed };
 }

@@ -52,7 +52,7 @@ await repository.InsertOneAsync(new EntityDefaultPermissionSettings
     RolesAllowedToUpdate = ["sales"],
     RolesAllowedToDelete = ["sales"],
 });
-await admin.SetScopeAsync(nameof(Customer), null, enabled: false);
+await admin.SetScopeAsync(nameof(Customer), null!, enabled: false);
 
 As("alice", "sales");
 await repository.InsertManyAsync(

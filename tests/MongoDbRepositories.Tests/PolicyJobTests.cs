@@ -58,7 +58,7 @@ public class PolicyJobTests
         Assert.False((await admin.ApplyEntityPolicyAsync(new EntityPolicyDocument { EntityName = "Ghost" })).Succeeded);
         Assert.Equal(0, await Collection<FieldSecurityVersion>(host, "FieldSecurityVersions").CountDocumentsAsync(FilterDefinition<FieldSecurityVersion>.Empty));
 
-        var scope = await admin.SetScopeAsync(nameof(Invoice), null, enabled: false);
+        var scope = await admin.SetScopeAsync(nameof(Invoice), null!, enabled: false);
         var classified = await admin.SetFieldClassificationAsync(nameof(Invoice), "Customer", FieldClassifications.Pii);
         await admin.SetScopeAsync(nameof(Invoice), "Customer", enabled: true);
         var granted = await admin.GrantClassificationToFeatureAsync(FieldClassifications.Pii, "crm", FieldOperation.Read, nameof(Invoice));

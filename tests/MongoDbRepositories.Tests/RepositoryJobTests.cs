@@ -23,7 +23,7 @@ public class RepositoryJobTests
         host.As("alice", "clerk");
         if (guardIban)
         {
-            await host.Admin.SetScopeAsync(nameof(Invoice), null, enabled: false);
+            await host.Admin.SetScopeAsync(nameof(Invoice), null!, enabled: false);
             await host.Admin.SetScopeAsync(nameof(Invoice), nameof(Invoice.Iban), enabled: true);
             foreach (var operation in new[] { FieldOperation.Read, FieldOperation.Insert, FieldOperation.Update })
                 await host.Admin.GrantClassificationToFeatureAsync("Financial", "finance", operation);

@@ -91,12 +91,17 @@ public sealed class TestHost : IDisposable
             System.Text.Json.JsonSerializer.Serialize(featureIds.Select(id => new { FeatureId = id })));
 
     public void Dispose() => Services.Dispose();
+}
 
-    private sealed class CapturingLoggerProvider(ConcurrentQueue<string> logs) : ILoggerProvider
-    {
-        public ILogger CreateLogger(string categoryName) => new CapturingLogger(logs);
-        public void Dispose() { }
-    }
+/// <summary>Keeps every message of Information and above, for tests that assert what was logged.</summary>
+public sealed class CapturingLoggerProvider(ConcurrentQueue<string> logs) : ILoggerProvider
+{
+    public ILogger CreateLogger(string categoryName) => new CapturingLogger(logs);
+    public void Dispose() { }
+
+    /// <summary>A typed logger writing to <paramref name="logs"/>.</summary>
+    public static ILogger<T> For<T>(ConcurrentQueue<string> logs) =>
+        LoggerFactory.Create(builder => builder.AddProvider(new CapturingLoggerProvider(logs))).CreateLogger<T>();
 
     private sealed class CapturingLogger(ConcurrentQueue<string> logs) : ILogger
     {

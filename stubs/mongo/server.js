@@ -5,7 +5,7 @@
 "use strict";
 
 const net = require("net");
-const { BSON, Long, Decimal128, Int32, Double, ObjectId } = require("bson");
+const { BSON, Long, Decimal128, ObjectId } = require("bson");
 const { Query, Aggregator, update: applyUpdate } = require("mingo");
 
 const OP_REPLY = 1;
@@ -48,7 +48,6 @@ function toNative(value, path, kinds) {
     if (kinds) kinds.set(normalizePath(path), "decimal");
     return Number(value.toString());
   }
-  if (value instanceof Int32 || value instanceof Double) return value.valueOf();
   if (Array.isArray(value)) return value.map((item) => toNative(item, path, kinds));
   if (isPlainObject(value)) {
     const result = {};
@@ -62,19 +61,11 @@ function toNative(value, path, kinds) {
 
 /** An update document's values are recorded under the field they write, not under "$set". */
 function updateToNative(update, kinds) {
+  if (isReplacement(update)) return toNative(update, "", kinds);
   const result = {};
   for (const [operator, fields] of Object.entries(update)) {
-    if (!operator.startsWith("$")) return toNative(update, "", kinds);
     result[operator] = {};
-    for (const [field, value] of Object.entries(fields ?? {})) {
-      result[operator][field] = toNative(value, operator === "$rename" ? "" : field, kinds);
-    }
-    if (operator === "$rename") {
-      for (const [from, to] of Object.entries(fields)) {
-        const kind = kinds.get(normalizePath(from));
-        if (kind) kinds.set(normalizePath(to), kind);
-      }
-    }
+    for (const [field, value] of Object.entries(fields)) result[operator][field] = toNative(value, field, kinds);
   }
   return result;
 }
@@ -84,7 +75,7 @@ function fromNative(value, path, kinds) {
     const kind = kinds.get(normalizePath(path));
     if (kind === "long" && Number.isInteger(value)) return Long.fromNumber(value);
     if (kind === "decimal") return Decimal128.fromString(String(value));
-    return Number.isInteger(value) && Math.abs(value) > 0x7fffffff ? new Double(value) : value;
+    return value;
   }
   if (Array.isArray(value)) return value.map((item) => fromNative(item, path, kinds));
   if (isPlainObject(value)) {
@@ -170,7 +161,7 @@ function equalityFields(filter, target = {}) {
   return target;
 }
 
-const isReplacement = (update) => !Array.isArray(update) && !Object.keys(update).some((k) => k.startsWith("$"));
+const isReplacement = (update) => !Object.keys(update).some((k) => k.startsWith("$"));
 
 /** Applies an update to a copy of the document and says whether anything changed. */
 function updateDocument(doc, update, arrayFilters, inserting) {
@@ -178,10 +169,6 @@ function updateDocument(doc, update, arrayFilters, inserting) {
     const replaced = { _id: doc._id, ...clone(update) };
     if (replaced._id === undefined) delete replaced._id;
     return { doc: replaced, changed: BSON.serialize(replaced).compare(BSON.serialize(doc)) !== 0 };
-  }
-  if (Array.isArray(update)) {
-    const [result] = new Aggregator(update).run([clone(doc)]);
-    return { doc: result, changed: true };
   }
   const { $setOnInsert, ...operators } = update;
   const copy = clone(doc);
@@ -195,27 +182,15 @@ function updateDocument(doc, update, arrayFilters, inserting) {
   return { doc: copy, changed };
 }
 
+/** Inserts what an update that matched nothing makes of its filter's equalities. */
 function upsert(db, name, coll, filter, update, arrayFilters) {
-  let seed = isReplacement(update) ? {} : clone(equalityFields(filter));
-  if (isReplacement(update) && seed._id === undefined && equalityFields(filter)._id !== undefined) {
-    seed._id = equalityFields(filter)._id;
-  }
-  const { doc } = updateDocument(seed, update, arrayFilters, true);
-  if (doc._id === undefined && seed._id !== undefined) doc._id = seed._id;
+  const { doc } = updateDocument(clone(equalityFields(filter)), update, arrayFilters, true);
   return insertDocument(db, name, coll, doc);
 }
 
 const commands = {
-  ismaster: handshake,
   isMaster: handshake,
   hello: handshake,
-  ping: () => ({ ok: 1 }),
-  buildInfo: () => ({ version: "7.0.0", versionArray: [7, 0, 0, 0], maxBsonObjectSize: 16 * 1024 * 1024, ok: 1 }),
-  buildinfo: () => commands.buildInfo(),
-  getLastError: () => ({ n: 0, err: null, ok: 1 }),
-  killCursors: (cmd) => ({ cursorsKilled: [], cursorsNotFound: cmd.cursors ?? [], cursorsAlive: [], cursorsUnknown: [], ok: 1 }),
-  getMore: (cmd, db) => ({ cursor: { id: Long.ZERO, ns: `${db}.${cmd.collection}`, nextBatch: [] }, ok: 1 }),
-  endSessions: () => ({ ok: 1 }),
 
   insert(cmd, db) {
     const coll = collection(db, cmd.insert);
@@ -243,7 +218,7 @@ const commands = {
     for (const [index, statement] of (cmd.updates ?? []).entries()) {
       try {
         const filter = toNative(statement.q ?? {}, "", null);
-        const change = Array.isArray(statement.u) ? toNative(statement.u, "", null) : updateToNative(statement.u, coll.kinds);
+        const change = updateToNative(statement.u, coll.kinds);
         const arrayFilters = statement.arrayFilters ? toNative(statement.arrayFilters, "", null) : undefined;
         const test = matches(filter);
         let matched = 0;
@@ -294,38 +269,22 @@ const commands = {
   },
 
   findAndModify(cmd, db) {
-    const name = cmd.findAndModify ?? cmd.findandmodify;
-    const coll = collection(db, name);
+    const coll = collection(db, cmd.findAndModify);
     const filter = toNative(cmd.query ?? {}, "", null);
-    let candidates = new Query(filter).find(coll.docs);
-    if (cmd.sort) candidates = candidates.sort(toNative(cmd.sort, "", null));
-    const [found] = candidates.limit(1).all();
-    const index = found ? coll.docs.indexOf(found) : -1;
-    const project = (doc) => (doc && cmd.fields ? new Query({}).find([doc], cmd.fields).all()[0] : doc);
-    const lastErrorObject = { n: 0, updatedExisting: false };
+    const change = updateToNative(cmd.update, coll.kinds);
+    const index = coll.docs.findIndex(matches(filter));
+    const lastErrorObject = { n: 1, updatedExisting: index >= 0 };
     let value = null;
-
-    if (cmd.remove) {
-      if (found) {
-        coll.docs.splice(index, 1);
-        lastErrorObject.n = 1;
-        value = project(found);
-      }
+    if (index >= 0) {
+      const { doc } = updateDocument(coll.docs[index], change, undefined, false);
+      value = cmd.new ? doc : coll.docs[index];
+      coll.docs[index] = doc;
+    } else if (cmd.upsert) {
+      const doc = upsert(db, cmd.findAndModify, coll, filter, change, undefined);
+      lastErrorObject.upserted = doc._id;
+      value = cmd.new ? doc : null;
     } else {
-      const change = Array.isArray(cmd.update) ? toNative(cmd.update, "", null) : updateToNative(cmd.update ?? {}, coll.kinds);
-      const arrayFilters = cmd.arrayFilters ? toNative(cmd.arrayFilters, "", null) : undefined;
-      if (found) {
-        const { doc } = updateDocument(found, change, arrayFilters, false);
-        coll.docs[index] = doc;
-        lastErrorObject.n = 1;
-        lastErrorObject.updatedExisting = true;
-        value = project(cmd.new ? doc : found);
-      } else if (cmd.upsert) {
-        const doc = upsert(db, name, coll, filter, change, arrayFilters);
-        lastErrorObject.n = 1;
-        lastErrorObject.upserted = doc._id;
-        value = cmd.new ? project(doc) : null;
-      }
+      lastErrorObject.n = 0;
     }
     return { lastErrorObject, value: value && fromNative(value, "", coll.kinds), ok: 1 };
   },
@@ -341,39 +300,18 @@ const commands = {
 
   aggregate(cmd, db) {
     const coll = collection(db, cmd.aggregate);
-    const pipeline = toNative(cmd.pipeline ?? [], "", null);
-    for (const stage of pipeline) {
-      if ("$out" in stage || "$merge" in stage) {
-        throw new CommandError(40324, "NotImplemented", "$out and $merge are not supported by the stand-in server");
-      }
-    }
-    const results = new Aggregator(pipeline).run(coll.docs.map(clone));
+    const results = new Aggregator(toNative(cmd.pipeline, "", null)).run(coll.docs.map(clone));
     return cursorReply(db, cmd.aggregate, results, coll.kinds);
   },
 
   distinct(cmd, db) {
     const coll = collection(db, cmd.distinct);
     const docs = coll.docs.filter(matches(toNative(cmd.query ?? {}, "", null)));
-    const [{ values }] = new Aggregator([
-      { $unwind: { path: `$${cmd.key}`, preserveNullAndEmptyArrays: false } },
+    const [group] = new Aggregator([
+      { $unwind: `$${cmd.key}` },
       { $group: { _id: null, values: { $addToSet: `$${cmd.key}` } } },
-    ]).run(docs.map(clone)).concat([{ values: [] }]);
-    return { values: values.map((value) => fromNative(value, cmd.key, coll.kinds)), ok: 1 };
-  },
-
-  count(cmd, db) {
-    const coll = collection(db, cmd.count);
-    return { n: coll.docs.filter(matches(toNative(cmd.query ?? {}, "", null))).length, ok: 1 };
-  },
-
-  drop(cmd, db) {
-    databases.get(db)?.delete(cmd.drop);
-    return { ok: 1 };
-  },
-
-  dropDatabase(cmd, db) {
-    databases.delete(db);
-    return { dropped: db, ok: 1 };
+    ]).run(docs.map(clone));
+    return { values: (group?.values ?? []).map((value) => fromNative(value, cmd.key, coll.kinds)), ok: 1 };
   },
 };
 
@@ -448,12 +386,10 @@ function handleQuery(message, requestId) {
 }
 
 function handleMsg(message, requestId) {
-  const flags = message.readUInt32LE(16);
-  const end = flags & 1 ? message.length - 4 : message.length;
-  let offset = 20;
+  let offset = 20; // header and flagBits
   let body = null;
   const sequences = {};
-  while (offset < end) {
+  while (offset < message.length) {
     const kind = message.readUInt8(offset++);
     const size = message.readInt32LE(offset);
     if (kind === 0) {
@@ -474,7 +410,6 @@ function handleMsg(message, requestId) {
   }
   Object.assign(body, sequences);
   const reply = runCommand(body);
-  if (flags & 2) return null; // moreToCome: the client waits for no answer
   const payload = Buffer.concat([Buffer.alloc(5), BSON.serialize(reply, { ignoreUndefined: true })]);
   return frame(OP_MSG, requestId, payload);
 }
@@ -490,10 +425,8 @@ const server = net.createServer((socket) => {
       pending = pending.subarray(length);
       const requestId = message.readInt32LE(4);
       const opCode = message.readInt32LE(12);
-      let response = null;
-      if (opCode === OP_QUERY) response = handleQuery(message, requestId);
-      else if (opCode === OP_MSG) response = handleMsg(message, requestId);
-      if (response) socket.write(response);
+      if (opCode === OP_QUERY) socket.write(handleQuery(message, requestId));
+      else if (opCode === OP_MSG) socket.write(handleMsg(message, requestId));
     }
   });
   socket.on("error", () => socket.destroy());

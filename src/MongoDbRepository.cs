@@ -310,9 +310,18 @@ public partial class MongoDbRepository : IMongoDbRepository
         // An exclusion-shaped mask is added to the caller's projection.
         if (!masked.Elements.Any(e => e.Value == 1 && e.Name != "_id"))
         {
-            // The caller's document is copied rather than changed. Where a name appears in both,
-            // the mask's value wins, so an exclusion of 0 overrides a caller's 1 for the same
-            // field.
+            // The server refuses to mix inclusions and exclusions, so an inclusion-shaped caller
+            // projection instead loses each name the mask excludes, its parents and its children.
+            if (FieldProjectionBuilder.IsInclusion(callerProjection))
+            {
+                var excluded = masked.Names.Where(name => name != "_id").ToHashSet(StringComparer.Ordinal);
+                var kept = new BsonDocument(callerProjection.Elements
+                    .Where(e => e.Name == "_id" || !FieldProjectionBuilder.TouchesDenied(e.Name, excluded)));
+                return kept.Names.All(name => name == "_id") ? new BsonDocument("_id", 1) : kept;
+            }
+
+            // An exclusion-shaped caller projection is copied rather than changed, and the mask's
+            // exclusions are added to it.
             var union = new BsonDocument(callerProjection);
             foreach (var element in masked.Elements) union[element.Name] = element.Value;
             return union;

@@ -130,7 +130,7 @@ public sealed class RepositoryQuery<T>
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(projection);
-        return await Build().Project(projection).ToListAsync(cancellationToken).ConfigureAwait(false);
+        return await Build().Project(_repository.EnforceProjection(projection)).ToListAsync(cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<List<TField>> DistinctAsync<TField>(

@@ -179,8 +179,8 @@ public class FieldProjectionBuilder : IFieldProjectionBuilder
             }
 
             // If every inclusion the caller named was denied, an empty document would mean "return
-            // everything", so only _id is requested instead.
-            if (merged.ElementCount == 0)
+            // everything", and a lone _id: 0 every field but _id, so only _id is requested instead.
+            if (merged.Names.All(name => name == "_id"))
             {
                 merged["_id"] = 1;
             }
@@ -207,7 +207,7 @@ public class FieldProjectionBuilder : IFieldProjectionBuilder
     /// Whether an include written at <paramref name="path"/> reads any part of one of the denied paths - the path
     /// itself, something nested under it, or a parent document that would be returned in full.
     /// </summary>
-    private static bool TouchesDenied(string path, HashSet<string> deniedPaths)
+    internal static bool TouchesDenied(string path, HashSet<string> deniedPaths)
     {
         foreach (var deniedPath in deniedPaths)
         {
@@ -371,7 +371,7 @@ public class FieldProjectionBuilder : IFieldProjectionBuilder
         return projection.Render(new RenderArgs<T>(serializer, BsonSerializer.SerializerRegistry));
     }
 
-    private static bool IsInclusion(BsonDocument projection)
+    internal static bool IsInclusion(BsonDocument projection)
     {
         foreach (var element in projection)
         {

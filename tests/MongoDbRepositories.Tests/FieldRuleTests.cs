@@ -217,6 +217,7 @@ public class FieldProjectionBuilderTests
     {
         Assert.Equal("{ \"Number\" : 1 }", Merged("{ Number: 1, Iban: 1 }"));
         Assert.Equal("{ \"_id\" : 1 }", Merged("{ Iban: 1 }"));
+        Assert.Equal("{ \"_id\" : 1 }", Merged("{ Iban: 1, _id: 0 }"));
         Assert.Equal("{ \"Number\" : 0, \"Iban\" : 0 }", Merged("{ Number: 0 }"));
         Assert.Equal("{ \"Iban\" : 0 }", Builder.BuildReadProjection(typeof(Invoice), NoIban)!.ToString());
         var onlyNumber = FieldMask.FromIndices(Fields.Invoice.Count, [Fields.Index("Number")]);

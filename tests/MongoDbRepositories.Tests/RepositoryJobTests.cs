@@ -337,12 +337,15 @@ public class RepositoryJobTests
         // An unmapped collection is read with a warning, and refused while field security enforces.
         Assert.Empty(await repository.FindBsonAsync("Unmapped", all));
         Assert.Contains(host.Logs, log => log.Contains("'Unmapped' could not be matched"));
-        using var enforcing = new TestHost(options =>
+        // While enforcing, an inclusion comes back without the field the caller may not read.
+        using var enforcing = await ClerkHostAsync(options =>
         {
             options.EnableFieldLevelSecurity = true;
             options.FieldSecurityMode = FieldSecurityMode.Enforce;
-        });
-        enforcing.As("alice", "clerk");
+        }, guardIban: true);
+        enforcing.As("dora", "clerk");
+        var numbers = await enforcing.Repository.FindBsonAsync("Invoices", all, new BsonDocument { { "Number", 1 }, { "Iban", 1 } });
+        Assert.All(numbers, invoice => Assert.Equal((true, false), (invoice.Contains("Number"), invoice.Contains("Iban"))));
         await Assert.ThrowsAsync<InvalidOperationException>(() => enforcing.Repository.FindBsonAsync("Unmapped", all));
     }
 
@@ -366,6 +369,17 @@ public class RepositoryJobTests
 
         host.As("bob", "guest");
         Assert.False(await query.AnyAsync());
+
+        // A selection goes through the read mask as the plain list does.
+        using var enforcing = await ClerkHostAsync(options =>
+        {
+            options.EnableFieldLevelSecurity = true;
+            options.FieldSecurityMode = FieldSecurityMode.Enforce;
+        }, guardIban: true);
+        enforcing.As("dora", "clerk");
+        var selected = await enforcing.Repository.Query<Invoice>().OrderBy(i => i.Amount)
+            .SelectAsync<BsonDocument>(new BsonDocument { { "Number", 1 }, { "Iban", 1 } });
+        Assert.All(selected, invoice => Assert.Equal((true, false), (invoice.Contains("Number"), invoice.Contains("Iban"))));
     }
 
     [Fact]

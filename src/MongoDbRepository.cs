@@ -307,8 +307,9 @@ public partial class MongoDbRepository : IMongoDbRepository
         // With no caller projection, the mask's projection is used alone.
         if (callerProjection is null) return masked;
 
-        // An exclusion-shaped mask is added to the caller's projection.
-        if (!masked.Elements.Any(e => e.Value == 1 && e.Name != "_id"))
+        // An exclusion-shaped mask, all zeros, is added to the caller's projection; an inclusion
+        // that allows _id alone is not one.
+        if (masked.Elements.All(e => e.Value == 0))
         {
             // The server refuses to mix inclusions and exclusions, so an inclusion-shaped caller
             // projection instead loses each name the mask excludes, its parents and its children.
@@ -325,6 +326,17 @@ public partial class MongoDbRepository : IMongoDbRepository
             var union = new BsonDocument(callerProjection);
             foreach (var element in masked.Elements) union[element.Name] = element.Value;
             return union;
+        }
+
+        // An exclusion-shaped caller projection narrows an inclusion-shaped mask instead: the
+        // mask's names that touch a name the caller excludes leave, and a caller's _id: 0 stays.
+        if (!FieldProjectionBuilder.IsInclusion(callerProjection))
+        {
+            var excludedByCaller = callerProjection.Names.Where(name => name != "_id").ToHashSet(StringComparer.Ordinal);
+            var narrowed = new BsonDocument(masked.Elements
+                .Where(e => e.Name == "_id" || !FieldProjectionBuilder.TouchesDenied(e.Name, excludedByCaller)));
+            if (callerProjection.Contains("_id")) narrowed["_id"] = callerProjection["_id"];
+            return narrowed.Names.All(name => name == "_id") ? new BsonDocument("_id", 1) : narrowed;
         }
 
         // An inclusion-shaped mask keeps only the caller's fields that the mask includes.
@@ -448,12 +460,16 @@ public partial class MongoDbRepository : IMongoDbRepository
                 // The upsert check runs before the model is rebuilt, so a refused upsert throws
                 // before the driver is called.
                 RefuseUpsertInBulk(updateOne.IsUpsert);
+                // The permission-array refusal and the field guard run as for a single update, and
+                // the update the guard returns is the one sent.
+                RefusePermissionWrites(updateOne.Update);
+                var guardedOne = await GuardUpdateAsync(updateOne.Update, cancellationToken).ConfigureAwait(false);
                 // The model is rebuilt rather than changed, because a model's filter cannot be
                 // replaced in place. ArrayFilters, Collation and Hint are copied over by hand. A
                 // new model property would need to be copied here too, or it would be dropped.
                 return new UpdateOneModel<T>(
                     ApplySecurity(updateOne.Filter, EntityPermission.Update, applyRowLevelSecurity),
-                    StampUpdate(updateOne.Update))
+                    StampUpdate(guardedOne))
                 {
                     ArrayFilters = updateOne.ArrayFilters,
                     Collation = updateOne.Collation,
@@ -462,9 +478,11 @@ public partial class MongoDbRepository : IMongoDbRepository
 
             case UpdateManyModel<T> updateMany:
                 RefuseUpsertInBulk(updateMany.IsUpsert);
+                RefusePermissionWrites(updateMany.Update);
+                var guardedMany = await GuardUpdateAsync(updateMany.Update, cancellationToken).ConfigureAwait(false);
                 return new UpdateManyModel<T>(
                     ApplySecurity(updateMany.Filter, EntityPermission.Update, applyRowLevelSecurity),
-                    StampUpdate(updateMany.Update))
+                    StampUpdate(guardedMany))
                 {
                     ArrayFilters = updateMany.ArrayFilters,
                     Collation = updateMany.Collation,
@@ -473,9 +491,19 @@ public partial class MongoDbRepository : IMongoDbRepository
 
             case ReplaceOneModel<T> replace:
                 // A replacement is an update in everything but syntax, so it needs the same filter
-                // condition; the replacement document itself is written as given.
+                // condition, and its document is checked and stamped as an update of every field.
                 RefuseUpsertInBulk(replace.IsUpsert);
-                // The replacement document goes through neither the field guard nor stamping.
+                // The whole document meets the permission-array refusal as one $set, and the field
+                // guard for every field of the schema, since one left empty is erased.
+                RefusePermissionWrites(new BsonDocumentUpdateDefinition<T>(new BsonDocument("$set", replace.Replacement.ToBsonDocument())));
+                await GuardReplacementAsync<T>(cancellationToken).ConfigureAwait(false);
+                // The update audit fields are set on the document, as StampUpdate adds them to an
+                // update model.
+                if (_options.StampAuditFieldsOnUpdate && replace.Replacement is EntityBase replaced)
+                {
+                    replaced.LastUpdateDate = DateTime.UtcNow;
+                    replaced.LastUpdatedBy = _securityContextProvider.GetSecurityContext().UserId;
+                }
                 return new ReplaceOneModel<T>(
                     ApplySecurity(replace.Filter, EntityPermission.Update, applyRowLevelSecurity),
                     replace.Replacement)
@@ -1764,6 +1792,26 @@ public partial class MongoDbRepository : IMongoDbRepository
         _fieldWriteGuard.EnforceInsert(data, mask);
     }
 
+    /// <summary>
+    /// Refuses a replacement for a caller who may not update and read every field of the schema:
+    /// the replacement writes each one, and erases one that it leaves empty.
+    /// </summary>
+    private async Task GuardReplacementAsync<T>(CancellationToken cancellationToken)
+    {
+        if (!IsFieldSecurityActive() || _fieldWriteGuard is null || _fieldSchemaProvider is null)
+        {
+            return;
+        }
+
+        var paths = _fieldSchemaProvider.For(typeof(T)).Fields.Select(field => field.FieldPath).ToList();
+        // Both masks are checked, as the guard checks the fields of an update against both.
+        foreach (var operation in new[] { FieldOperation.Update, FieldOperation.Read })
+        {
+            var mask = await _fieldMaskResolver!.ResolveAsync(typeof(T), operation, cancellationToken);
+            _fieldWriteGuard.EnforceFieldPaths<T>(paths, FieldOperation.Update, mask);
+        }
+    }
+
     private void GuardInsert<T>(T data)
     {
         if (!IsFieldSecurityActive() || _fieldWriteGuard is null || data is null)
@@ -1968,6 +2016,9 @@ public partial class MongoDbRepository : IMongoDbRepository
             .Render(new RenderArgs<T>(GetCollectionCore<T>().DocumentSerializer, GetCollectionCore<T>().Settings.SerializerRegistry));
         // Caller stages follow this $match, so they only see documents that pass the read filter.
         stages.Insert(0, new BsonDocument("$match", rendered));
+        // The mask's $project follows it, as in Aggregate, so caller stages see masked documents.
+        var projection = EnforceReadProjection<T>();
+        if (projection is not null) stages.Insert(1, new BsonDocument("$project", projection));
 
         return await GetCollectionCore<T>()
             .Aggregate(PipelineDefinition<T, TResult>.Create(stages), cancellationToken: cancellationToken)
@@ -2217,6 +2268,6 @@ public partial class MongoDbRepository : IMongoDbRepository
             ? await collection.UpdateManyAsync(filter, update, cancellationToken: cancellationToken).ConfigureAwait(false)
             : await collection.UpdateOneAsync(filter, update, cancellationToken: cancellationToken).ConfigureAwait(false);
 
-        return result.ModifiedCount;
+        return result.IsAcknowledged ? result.ModifiedCount : 0;
     }
 }

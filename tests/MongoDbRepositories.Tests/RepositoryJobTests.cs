@@ -289,6 +289,32 @@ public class RepositoryJobTests
         }));
         Assert.Equal(3, await repository.GetDocumentCountAsync<Invoice>(_ => true));
         Assert.True((await repository.BulkWriteAsync(Array.Empty<WriteModel<Invoice>>())).IsAcknowledged);
+
+        // A replacement is stamped as an update is.
+        var numberA1 = Builders<Invoice>.Filter.Eq(i => i.Number, "A-1");
+        host.As("erin", "clerk");
+        var read = await repository.FindOneAsync<Invoice>(i => i.Number == "A-1");
+        Assert.Equal(1, (await repository.BulkWriteAsync(new WriteModel<Invoice>[] { new ReplaceOneModel<Invoice>(numberA1, read!) })).MatchedCount);
+        Assert.Equal("erin", (await repository.FindOneAsync<Invoice>(i => i.Number == "A-1"))!.LastUpdatedBy);
+
+        // Update and replace models meet the permission-array refusal as single updates do.
+        using var refusing = await ClerkHostAsync(options => options.RefusePermissionFieldWrites = true);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => refusing.Repository.BulkWriteAsync(new WriteModel<Invoice>[]
+            { new UpdateManyModel<Invoice>(numberA1, Builders<Invoice>.Update.Set(i => i.RolesAllowedToRead, new[] { "guest" })) }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => refusing.Repository.BulkWriteAsync(new WriteModel<Invoice>[]
+            { new ReplaceOneModel<Invoice>(numberA1, new Invoice { Number = "R" }) }));
+
+        // They meet the field guard too: a replacement writes, or erases, the field Dora may not write.
+        using var enforcing = await ClerkHostAsync(options =>
+        {
+            options.EnableFieldLevelSecurity = true;
+            options.FieldSecurityMode = FieldSecurityMode.Enforce;
+        }, guardIban: true);
+        enforcing.As("dora", "clerk");
+        await Assert.ThrowsAsync<FieldSecurityViolationException>(() => enforcing.Repository.BulkWriteAsync(new WriteModel<Invoice>[]
+            { new UpdateOneModel<Invoice>(numberA1, Builders<Invoice>.Update.Set(i => i.Iban, "XX")) }));
+        await Assert.ThrowsAsync<FieldSecurityViolationException>(() => enforcing.Repository.BulkWriteAsync(new WriteModel<Invoice>[]
+            { new ReplaceOneModel<Invoice>(numberA1, new Invoice { Number = "R" }) }));
     }
 
     [Fact]
@@ -314,6 +340,17 @@ public class RepositoryJobTests
 
         host.As("bob", "guest");
         Assert.Null(await repository.AggregateSumAsync<Invoice>(_ => true, i => i.Amount));
+
+        // While enforcing, a pipeline's stages see documents without the field the caller may not read.
+        using var enforcing = await ClerkHostAsync(options =>
+        {
+            options.EnableFieldLevelSecurity = true;
+            options.FieldSecurityMode = FieldSecurityMode.Enforce;
+        }, guardIban: true);
+        enforcing.As("dora", "clerk");
+        var masked = await enforcing.Repository.AggregateAsync<Invoice, BsonDocument>([]);
+        Assert.Equal(3, masked.Count);
+        Assert.All(masked, invoice => Assert.False(invoice.Contains("Iban")));
     }
 
     [Fact]
@@ -347,6 +384,13 @@ public class RepositoryJobTests
         var numbers = await enforcing.Repository.FindBsonAsync("Invoices", all, new BsonDocument { { "Number", 1 }, { "Iban", 1 } });
         Assert.All(numbers, invoice => Assert.Equal((true, false), (invoice.Contains("Number"), invoice.Contains("Iban"))));
         await Assert.ThrowsAsync<InvalidOperationException>(() => enforcing.Repository.FindBsonAsync("Unmapped", all));
+        // With the whole entity under the policy, Dora's mask includes _id alone and Alice's Iban
+        // besides; neither an inclusion nor an exclusion by the caller widens them.
+        await enforcing.Admin.SetScopeAsync(nameof(Invoice), null!, enabled: true);
+        var customers = await enforcing.Repository.FindBsonAsync("Invoices", all, new BsonDocument("Customer", 1));
+        enforcing.As("alice", "clerk");
+        var withoutIban = await enforcing.Repository.FindBsonAsync("Invoices", all, new BsonDocument("Iban", 0));
+        Assert.Equal(6, customers.Concat(withoutIban).Count(invoice => !invoice.Contains("Customer")));
     }
 
     [Fact]

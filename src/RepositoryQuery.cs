@@ -122,14 +122,18 @@ public sealed class RepositoryQuery<T>
         return find;
     }
 
+    /// <summary>
+    /// The server reads a limit of 0 as no limit, so a Take(0) lists nothing without asking it.
+    /// </summary>
     public async Task<List<T>> ToListAsync(CancellationToken cancellationToken = default) =>
-        await Build().ToListAsync(cancellationToken).ConfigureAwait(false);
+        _limit == 0 ? [] : await Build().ToListAsync(cancellationToken).ConfigureAwait(false);
 
     public async Task<List<TResult>> SelectAsync<TResult>(
         ProjectionDefinition<T, TResult> projection,
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(projection);
+        if (_limit == 0) return [];
         return await Build().Project(_repository.EnforceProjection(projection)).ToListAsync(cancellationToken).ConfigureAwait(false);
     }
 

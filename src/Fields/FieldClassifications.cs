@@ -52,7 +52,17 @@ public static class FieldClassifications
     };
 
     /// <summary>Every known classification name, built-in and application-registered.</summary>
-    public static IReadOnlyCollection<string> Registered => RegisteredNames;
+    /// <remarks>A copy taken under the lock, so a concurrent Register cannot change it mid-enumeration.</remarks>
+    public static IReadOnlyCollection<string> Registered
+    {
+        get
+        {
+            lock (RegisteredNames)
+            {
+                return RegisteredNames.ToArray();
+            }
+        }
+    }
 
     /// <summary>Registers an application-defined classification name.</summary>
     public static void Register(string classification)

@@ -191,7 +191,8 @@ public class FieldSchemaProvider : IFieldSchemaProvider
         if (type.IsGenericType)
         {
             var definition = type.GetGenericTypeDefinition();
-            if (definition == typeof(Dictionary<,>) || definition == typeof(IDictionary<,>))
+            if (definition == typeof(Dictionary<,>) || definition == typeof(IDictionary<,>)
+                || definition == typeof(IReadOnlyDictionary<,>))
             {
                 return null;
             }

@@ -44,7 +44,7 @@ public sealed class EntityColumnPermissionSourceOptions
     public IReadOnlyList<FieldOperation> OperationsFor(string token)
     {
         if (FullAccessTokens.Contains(token))
-            return [FieldOperation.Read, FieldOperation.Insert, FieldOperation.Update];
+            return [FieldOperation.Read, FieldOperation.Insert, FieldOperation.Update, FieldOperation.Properties];
 
         // A token ending in "_UpdateAny" also ends in "_Update"; both map to Update, so the order
         // does not change the result here.

@@ -225,9 +225,9 @@ public sealed class FieldPolicySnapshot
             return entityDefault.DefaultClassification;
         }
 
-        // Unlike the two narrower scopes, the tenant row's value is returned even when it is null
-        // or empty, so an empty string can come back from here.
+        // The tenant row, like the two narrower scopes, answers only with a non-empty value.
         return _scopes.TryGetValue((string.Empty, string.Empty), out var tenantDefault)
+               && !string.IsNullOrEmpty(tenantDefault.DefaultClassification)
             ? tenantDefault.DefaultClassification
             : null;
     }

@@ -236,13 +236,9 @@ public class FieldProjectionBuilder : IFieldProjectionBuilder
     {
         foreach (var element in projection)
         {
-            if (element.Name == "_id")
-            {
-                continue;
-            }
-
             // Anything that is not a number or boolean, such as a string, a document or an
-            // expression, makes the whole projection computed.
+            // expression, makes the whole projection computed; a computed _id too, since it can
+            // read a denied field.
             if (!element.Value.IsNumeric && !element.Value.IsBoolean)
             {
                 return false;
@@ -263,7 +259,14 @@ public class FieldProjectionBuilder : IFieldProjectionBuilder
     {
         var references = new List<string>();
         CollectFieldReferences(projection, references);
+        // A key that includes a field, or applies $slice or $elemMatch to it, reads that field too,
+        // so an inclusion beside a computed field is judged as a reference is.
+        references.AddRange(projection
+            .Where(e => IsInclusion(new BsonDocument(e.Name, e.Value))
+                        || e.Value is BsonDocument { ElementCount: > 0 } operand && operand.Names.First() is "$slice" or "$elemMatch")
+            .Select(e => "$" + e.Name));
 
+        var deniedPaths = DeniedPaths(schema, in mask);
         var offending = new List<string>();
 
         foreach (var raw in references)
@@ -279,8 +282,9 @@ public class FieldProjectionBuilder : IFieldProjectionBuilder
             // otherwise a denial reached through an index spelled the other way round is missed by exact comparison.
             var path = FieldPathNormalizer.Normalize(raw[1..]);
 
-            // A reference that does not match a schema path is not treated as denied.
-            if (schema.TryGetIndex(path, out var index) && !mask.Allows(index))
+            // A reference is denied when it reads a denied path, a parent document that holds one,
+            // or a part of one; any other reference is not treated as denied.
+            if (TouchesDenied(path, deniedPaths))
             {
                 offending.Add(path);
             }
@@ -352,11 +356,17 @@ public class FieldProjectionBuilder : IFieldProjectionBuilder
         CollectMemberPaths(projection.Body, projection.Parameters.FirstOrDefault(), paths);
 
         // Paths are matched against property paths, not stored field paths, because a lambda names
-        // C# members.
-        var offending = paths
-            .Where(path => schema.TryGetIndexByPropertyPath(path, out var index) && !effectiveMask.Allows(index))
-            .Distinct(StringComparer.Ordinal)
-            .ToList();
+        // C# members. A path reads a denied field when it names it, a parent object holding it or a
+        // part of it, and the whole entity, recorded as an empty path, reads every denied field.
+        var deniedPaths = effectiveMask.EnumerateDenied()
+            .Select(index => schema[index].PropertyPath)
+            .ToHashSet(StringComparer.Ordinal);
+        var offending = paths.Contains(string.Empty)
+            ? [.. deniedPaths]
+            : paths
+                .Where(path => TouchesDenied(path, deniedPaths))
+                .Distinct(StringComparer.Ordinal)
+                .ToList();
 
         if (offending.Count > 0)
         {
@@ -435,11 +445,28 @@ public class FieldProjectionBuilder : IFieldProjectionBuilder
             case MemberInitExpression init:
                 CollectMemberPaths(init.NewExpression, parameter, sink);
 
-                // Only direct assignments are scanned; list and member bindings inside an
-                // initializer are not walked.
-                foreach (var binding in init.Bindings.OfType<MemberAssignment>())
+                // Assignments, nested member bindings and list bindings are all walked.
+                foreach (var binding in init.Bindings)
                 {
-                    CollectMemberPaths(binding.Expression, parameter, sink);
+                    CollectBindingPaths(binding, parameter, sink);
+                }
+
+                break;
+
+            // The parameter itself hands on the whole entity, recorded as an empty path.
+            case ParameterExpression root when root == parameter:
+                sink.Add(string.Empty);
+                break;
+
+            // A nested lambda's body and an array's elements can read the parameter's members too.
+            case LambdaExpression lambda:
+                CollectMemberPaths(lambda.Body, parameter, sink);
+                break;
+
+            case NewArrayExpression array:
+                foreach (var element in array.Expressions)
+                {
+                    CollectMemberPaths(element, parameter, sink);
                 }
 
                 break;
@@ -463,6 +490,35 @@ public class FieldProjectionBuilder : IFieldProjectionBuilder
                 CollectMemberPaths(call.Object, parameter, sink);
 
                 foreach (var argument in call.Arguments)
+                {
+                    CollectMemberPaths(argument, parameter, sink);
+                }
+
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Collects the paths that one binding of an object initializer reads, nested bindings included.
+    /// </summary>
+    private static void CollectBindingPaths(MemberBinding binding, ParameterExpression? parameter, List<string> sink)
+    {
+        switch (binding)
+        {
+            case MemberAssignment assignment:
+                CollectMemberPaths(assignment.Expression, parameter, sink);
+                break;
+
+            case MemberMemberBinding nested:
+                foreach (var inner in nested.Bindings)
+                {
+                    CollectBindingPaths(inner, parameter, sink);
+                }
+
+                break;
+
+            case MemberListBinding list:
+                foreach (var argument in list.Initializers.SelectMany(initializer => initializer.Arguments))
                 {
                     CollectMemberPaths(argument, parameter, sink);
                 }

@@ -46,7 +46,16 @@ public class FieldWriteGuard : IFieldWriteGuard
         FieldSchema schema = _schemaProvider.For(typeof(T));
         // Rendering turns builders and typed expressions into the operator document, which is the
         // only form whose field paths can be read.
-        BsonDocument rendered = Render(update);
+        BsonDocument? rendered = Render(update);
+        // A pipeline update renders to an array of stages, which names no field paths to check: like
+        // an unknown operator, it is carried through and said so.
+        if (rendered is null)
+        {
+            _logger.LogWarning(
+                "A pipeline update on {Entity} is not recognised by the field write guard and was not checked.",
+                typeof(T).Name);
+            return update;
+        }
 
         // Copies, because `in` parameters cannot be captured by the lambda below.
         FieldMask effectiveWriteMask = writeMask;
@@ -324,7 +333,7 @@ public class FieldWriteGuard : IFieldWriteGuard
 
         // A non-nullable value type has no explicit "unset" state to detect, so it is populated
         // when it differs from its own default.
-        if (underlying.IsValueType && !propertyType.IsGenericType)
+        if (underlying.IsValueType && Nullable.GetUnderlyingType(propertyType) is null)
         {
             object defaultValue = Activator.CreateInstance(underlying)!;
             return !Equals(value, defaultValue);
@@ -366,11 +375,11 @@ public class FieldWriteGuard : IFieldWriteGuard
         "$currentDate"
     };
 
-    private static BsonDocument Render<T>(UpdateDefinition<T> update)
+    private static BsonDocument? Render<T>(UpdateDefinition<T> update)
     {
         // `UpdateDefinition<T>` carries no serializer, so the registry default is used.
         IBsonSerializer<T> documentSerializer = BsonSerializer.SerializerRegistry.GetSerializer<T>();
-        return update.Render(new RenderArgs<T>(documentSerializer, BsonSerializer.SerializerRegistry)).AsBsonDocument;
+        return update.Render(new RenderArgs<T>(documentSerializer, BsonSerializer.SerializerRegistry)) as BsonDocument;
     }
 
     UpdateDefinition<TEntity> IFieldWriteGuard.Enforce<TEntity>(

@@ -24,6 +24,8 @@ public class Contact : EntityBase
 {
     [FieldClassification(FieldClassifications.Pii)]
     public Address? Home { get; set; }
+
+    public IReadOnlyDictionary<string, object>? Extra { get; set; }
 }
 
 /// <summary>Schemas, masks and policies for <see cref="Invoice"/>, shared by the field rule tests.</summary>
@@ -62,6 +64,8 @@ public class FieldSchemaTests
 
         var street = Fields.Schemas.For<Contact>().Find("Home.Street")!;
         Assert.Equal((FieldClassifications.Pii, true), (street.DeclaredClassification, street.InheritedClassification));
+        // A read-only dictionary is one opaque field, not a walk into its key-value pairs.
+        Assert.Equal(["Extra"], Fields.Schemas.For<Contact>().Fields.Select(f => f.FieldPath).Where(path => path.StartsWith("Extra")));
     }
 }
 
@@ -235,6 +239,23 @@ public class FieldProjectionBuilderTests
 
         Assert.Throws<FieldSecurityViolationException>(() => Builder.Verify<Invoice, object>(typeof(Invoice), i => new { i.Number, Bank = i.Iban!.ToUpper() }, NoIban));
         Builder.Verify<Invoice, object>(typeof(Invoice), i => new { i.Number, i.Amount }, NoIban);
+
+        // An inclusion or $slice beside a computed field, and a computed _id, read the field too.
+        Assert.Throws<FieldSecurityViolationException>(() => Merged("{ Iban: 1, label: '$Number' }"));
+        Assert.Throws<FieldSecurityViolationException>(() => Merged("{ Iban: { $slice: 1 } }"));
+        Assert.Throws<FieldSecurityViolationException>(() => Merged("{ _id: '$Iban', Number: 1 }"));
+        // The whole entity, a nested lambda, an array and a nested member binding read it as well.
+        Assert.Throws<FieldSecurityViolationException>(() => Builder.Verify<Invoice, Invoice>(typeof(Invoice), i => i, NoIban));
+        Assert.Throws<FieldSecurityViolationException>(() => Builder.Verify<Invoice, object>(typeof(Invoice), i => new[] { 1 }.Select(n => i.Iban), NoIban));
+        Assert.Throws<FieldSecurityViolationException>(() => Builder.Verify<Invoice, object>(typeof(Invoice), i => new[] { i.Iban }, NoIban));
+        Assert.Throws<FieldSecurityViolationException>(() => Builder.Verify<Invoice, Contact>(typeof(Invoice), i => new Contact { Home = { Street = i.Iban } }, NoIban));
+
+        // A parent document of a denied path holds it, whether a reference or a selector reads it.
+        var contact = Fields.Schemas.For<Contact>();
+        var noStreet = FieldMask.FromIndices(contact.Count, Enumerable.Range(0, contact.Count).Where(i => contact[i].FieldPath != "Home.Street"));
+        Assert.Throws<FieldSecurityViolationException>(() =>
+            Builder.Merge<Contact>(typeof(Contact), new BsonDocumentProjectionDefinition<Contact>(BsonDocument.Parse("{ h: '$Home' }")), noStreet));
+        Assert.Throws<FieldSecurityViolationException>(() => Builder.Verify<Contact, Address?>(typeof(Contact), c => c.Home, noStreet));
     }
 }
 
@@ -277,6 +298,11 @@ public class FieldWriteGuardTests
         var original = Update("{ $set: { Iban: 'X' } }");
         Assert.Same(original, Guard(FieldSecurityMode.Shadow).Enforce(original, noIban, all));
         Assert.Contains(_logs, log => log.Contains("would have been refused"));
+
+        // A pipeline update names no field paths, so it too is carried through with a warning.
+        var pipeline = Builders<Invoice>.Update.Pipeline(new[] { BsonDocument.Parse("{ $set: { Number: 'N' } }") });
+        Assert.Same(pipeline, Guard().Enforce(pipeline, noIban, all));
+        Assert.Contains(_logs, log => log.Contains("pipeline update"));
     }
 
     [Fact]
@@ -326,6 +352,7 @@ public class FeatureAndColumnPolicyTests
         Assert.Equal(["Admin", "Fin_Read"], snapshot.GetGrantedFeatures("Admin|Fin_Read|Fin_Update", FieldOperation.Read, "Invoice").Order());
         Assert.Equal(["Admin", "Fin_Update"], snapshot.GetGrantedFeatures("Admin|Fin_Read|Fin_Update", FieldOperation.Update, "Invoice").Order());
         Assert.Equal(["Sales"], snapshot.GetGrantedFeatures("Sales", FieldOperation.Properties, "Note"));
+        Assert.Equal(["Admin"], snapshot.GetGrantedFeatures("Admin|Fin_Read|Fin_Update", FieldOperation.Properties, "Invoice"));
         Assert.Empty(snapshot.GetGrantedFeatures("Sales", FieldOperation.Insert, "Invoice"));
         Assert.Equal(snapshot.Version, EntityColumnPermissionPolicyStore.Project("t", source, options).Version);
     }

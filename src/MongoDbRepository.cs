@@ -917,7 +917,7 @@ public partial class MongoDbRepository : IMongoDbRepository
     /// the two names it uses.
     /// </summary>
     internal static Dictionary<string, string> PermissionElementNames(
-        MongoDB.Bson.Serialization.BsonClassMap classMap)
+        BsonClassMap classMap)
     {
         var names = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var fieldName in PermissionFieldNames)
@@ -954,7 +954,7 @@ public partial class MongoDbRepository : IMongoDbRepository
 
         // Written paths are checked under their class-map element names too, so an aliased field
         // cannot slip past the refusal.
-        var writable = PermissionElementNames(MongoDB.Bson.Serialization.BsonClassMap.LookupClassMap(typeof(T)));
+        var writable = PermissionElementNames(BsonClassMap.LookupClassMap(typeof(T)));
         foreach (var writtenField in WrittenFields(rendered))
         {
             // Only the first path segment is compared. For example, "RolesAllowedToRead.0" and

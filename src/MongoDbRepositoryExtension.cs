@@ -2,6 +2,7 @@ using FinMongoDbDataContext;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using MongoDbRepositories.Fields;
+using MongoDbRepositories.Naming;
 using MongoDbRepositories.Policy;
 using MongoDbRepositories.Security;
 
@@ -25,7 +26,7 @@ public static class MongoDbRepositoryExtension
         else
             serviceCollection.AddOptions<MongoDbRepositoryOptions>();
 
-        serviceCollection.TryAddSingleton<Naming.ICollectionNameResolver, Naming.CollectionNameResolver>();
+        serviceCollection.TryAddSingleton<ICollectionNameResolver, CollectionNameResolver>();
         serviceCollection.TryAddSingleton<IFieldSchemaProvider, FieldSchemaProvider>();
         serviceCollection.TryAddSingleton<IEntityTypeDiscovery, EntityTypeDiscovery>();
         serviceCollection.TryAddSingleton<IFieldSchemaReporter, FieldSchemaReporter>();

@@ -1,3 +1,5 @@
+using SeliseBlocks.Genesis.Framework.PDS.Entity;
+
 namespace MongoDbRepositories.Fields;
 
 /// <summary>
@@ -31,46 +33,46 @@ public static class EntityBaseFieldDefaults
     public static readonly IReadOnlyDictionary<string, string> Classifications =
         new Dictionary<string, string>(StringComparer.Ordinal)
         {
-            [nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.ItemId)] =
+            [nameof(EntityBase.ItemId)] =
                 FieldClassifications.Public,
 
             // Tenant ownership and timestamps are operational metadata, not personal data,
             // hence Internal rather than Public.
-            [nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.TenantId)] =
+            [nameof(EntityBase.TenantId)] =
                 FieldClassifications.Internal,
-            [nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.CreateDate)] =
+            [nameof(EntityBase.CreateDate)] =
                 FieldClassifications.Internal,
-            [nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.CreatedBy)] =
+            [nameof(EntityBase.CreatedBy)] =
                 FieldClassifications.Internal,
-            [nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.LastUpdateDate)] =
+            [nameof(EntityBase.LastUpdateDate)] =
                 FieldClassifications.Internal,
-            [nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.LastUpdatedBy)] =
+            [nameof(EntityBase.LastUpdatedBy)] =
                 FieldClassifications.Internal,
-            [nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.Language)] =
+            [nameof(EntityBase.Language)] =
                 FieldClassifications.Internal,
-            [nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.Tags)] =
+            [nameof(EntityBase.Tags)] =
                 FieldClassifications.Internal,
-            [nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.IsMarkedToDelete)] =
+            [nameof(EntityBase.IsMarkedToDelete)] =
                 FieldClassifications.Internal,
 
             // Capability posture and the explicit id allow-lists are security metadata: who is
             // allowed to do what to a given record and which specific principals hold that
             // permission. Strictly classified, deliberately.
-            [nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.RolesAllowedToRead)] =
+            [nameof(EntityBase.RolesAllowedToRead)] =
                 FieldClassifications.Security,
-            [nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.RolesAllowedToWrite)] =
+            [nameof(EntityBase.RolesAllowedToWrite)] =
                 FieldClassifications.Security,
-            [nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.RolesAllowedToUpdate)] =
+            [nameof(EntityBase.RolesAllowedToUpdate)] =
                 FieldClassifications.Security,
-            [nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.RolesAllowedToDelete)] =
+            [nameof(EntityBase.RolesAllowedToDelete)] =
                 FieldClassifications.Security,
-            [nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.IdsAllowedToRead)] =
+            [nameof(EntityBase.IdsAllowedToRead)] =
                 FieldClassifications.Security,
-            [nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.IdsAllowedToWrite)] =
+            [nameof(EntityBase.IdsAllowedToWrite)] =
                 FieldClassifications.Security,
-            [nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.IdsAllowedToUpdate)] =
+            [nameof(EntityBase.IdsAllowedToUpdate)] =
                 FieldClassifications.Security,
-            [nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.IdsAllowedToDelete)] =
+            [nameof(EntityBase.IdsAllowedToDelete)] =
                 FieldClassifications.Security,
         };
 
@@ -82,6 +84,6 @@ public static class EntityBaseFieldDefaults
     public static readonly IReadOnlyCollection<string> AlwaysReadable = new HashSet<string>(
         StringComparer.Ordinal)
     {
-        nameof(SeliseBlocks.Genesis.Framework.PDS.Entity.EntityBase.ItemId)
+        nameof(EntityBase.ItemId)
     };
 }

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using SeliseBlocks.Genesis.Framework.PDS.Entity;
@@ -55,7 +56,7 @@ public class EntityTypeDiscovery : IEntityTypeDiscovery
         // A non-empty allow-list replaces the scan entirely, so those assemblies are taken as
         // given and the ignored-prefix filter is never applied to them.
         var assemblies = _options.EntityAssemblies.Count > 0
-            ? (IList<System.Reflection.Assembly>)_options.EntityAssemblies
+            ? _options.EntityAssemblies
             : AppDomain.CurrentDomain.GetAssemblies().Where(IsCandidate).ToList();
 
         foreach (var assembly in assemblies)
@@ -88,12 +89,12 @@ public class EntityTypeDiscovery : IEntityTypeDiscovery
     /// Dynamic assemblies are skipped, and so is any assembly whose name is null; the prefix test
     /// is ordinal and case-sensitive, so "system.Foo" would still be scanned.
     /// </summary>
-    private static bool IsCandidate(System.Reflection.Assembly assembly) =>
+    private static bool IsCandidate(Assembly assembly) =>
         !assembly.IsDynamic && assembly.GetName().Name is { } name
                             && !IgnoredAssemblyPrefixes.Any(prefix =>
                                 name.StartsWith(prefix, StringComparison.Ordinal));
 
-    private IEnumerable<Type> GetLoadableTypes(System.Reflection.Assembly assembly)
+    private IEnumerable<Type> GetLoadableTypes(Assembly assembly)
     {
         try
         {
@@ -101,7 +102,7 @@ public class EntityTypeDiscovery : IEntityTypeDiscovery
             // paths below exist.
             return assembly.GetTypes();
         }
-        catch (System.Reflection.ReflectionTypeLoadException ex)
+        catch (ReflectionTypeLoadException ex)
         {
             // One unloadable type must not cost us every other entity in the assembly.
             _logger.LogWarning(

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using MongoDbRepositories.Fields;
 using Microsoft.Extensions.Options;
 
@@ -9,7 +10,7 @@ public class CollectionNameResolver : ICollectionNameResolver
     private readonly ISet<Type> _singular;
     private readonly IEntityTypeDiscovery? _entityTypeDiscovery;
     private readonly Lazy<IReadOnlyDictionary<string, Type>> _typesByCollection;
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<Type, string> _names = new();
+    private readonly ConcurrentDictionary<Type, string> _names = new();
 
     public CollectionNameResolver(
         IOptions<MongoDbRepositoryOptions> options,
@@ -22,7 +23,7 @@ public class CollectionNameResolver : ICollectionNameResolver
         _entityTypeDiscovery = entityTypeDiscovery;
         // Built once, on the first reverse lookup, and never refreshed.
         _typesByCollection = new Lazy<IReadOnlyDictionary<string, Type>>(
-            BuildReverseMap, System.Threading.LazyThreadSafetyMode.ExecutionAndPublication);
+            BuildReverseMap, LazyThreadSafetyMode.ExecutionAndPublication);
     }
 
     /// <inheritdoc />

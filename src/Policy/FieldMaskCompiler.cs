@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Microsoft.Extensions.Options;
 using MongoDbRepositories.Fields;
 
 namespace MongoDbRepositories.Policy;
@@ -55,7 +56,7 @@ public class FieldMaskCompiler : IFieldMaskCompiler
 
     public FieldMaskCompiler(
         IFieldSchemaProvider schemaProvider,
-        Microsoft.Extensions.Options.IOptions<MongoDbRepositoryOptions> options)
+        IOptions<MongoDbRepositoryOptions> options)
     {
         _schemaProvider = schemaProvider;
         _options = options.Value;

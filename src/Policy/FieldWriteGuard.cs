@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Reflection;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
@@ -289,7 +291,7 @@ public class FieldWriteGuard : IFieldWriteGuard
 
         // Strings are enumerable over their characters, so they are excluded here and treated as
         // leaf values.
-        if (owner is System.Collections.IEnumerable enumerable and not string)
+        if (owner is IEnumerable enumerable and not string)
         {
             // Any populated element makes the parent populated: the denied field lives inside one
             // of them, and whether the other elements are populated says nothing about writing.
@@ -306,7 +308,7 @@ public class FieldWriteGuard : IFieldWriteGuard
 
         // The lookup is by exact, case-sensitive name on the runtime type. A property that is
         // absent or write-only counts as unpopulated.
-        System.Reflection.PropertyInfo? property = owner.GetType().GetProperty(segments[index]);
+        PropertyInfo? property = owner.GetType().GetProperty(segments[index]);
         if (property is null || !property.CanRead)
         {
             return false;
@@ -344,7 +346,7 @@ public class FieldWriteGuard : IFieldWriteGuard
             return text.Length > 0;
         }
 
-        if (value is System.Collections.IEnumerable enumerable)
+        if (value is IEnumerable enumerable)
         {
             // A collection with at least one element is populated, and an empty one is not.
             return enumerable.GetEnumerator().MoveNext();

@@ -48,18 +48,13 @@ public sealed class CreatePermissionEvaluator(IOptions<MongoDbRepositoryOptions>
         IReadOnlyCollection<string> callers = callerRoles ?? [];
 
         // 1. Privileged roles pass before anything else.
-        var privileged = System.Linq.Enumerable.Any(
-            callers,
-            role => _systemRoles.Contains(role));
-        if (privileged)
+        if (callers.Any(role => _systemRoles.Contains(role)))
         {
             return Allowed;
         }
 
         // 2. Role membership — case-insensitive.
-        if (roles.Length > 0 &&
-            System.Linq.Enumerable.Any(
-                System.Linq.Enumerable.Intersect(callers, roles, StringComparer.OrdinalIgnoreCase)))
+        if (roles.Length > 0 && callers.Intersect(roles, StringComparer.OrdinalIgnoreCase).Any())
         {
             return Allowed;
         }
@@ -81,7 +76,7 @@ public sealed class CreatePermissionEvaluator(IOptions<MongoDbRepositoryOptions>
     /// one.
     /// </summary>
     private static string? FindReserved(string[] values) =>
-        System.Linq.Enumerable.FirstOrDefault(values, v =>
+        values.FirstOrDefault(v =>
             string.Equals(v, OwnerToken, StringComparison.OrdinalIgnoreCase) ||
             string.Equals(v, OwnerRoleToken, StringComparison.OrdinalIgnoreCase));
 }

@@ -954,16 +954,16 @@ public partial class MongoDbRepository : IMongoDbRepository
 
         // Written paths are checked under their class-map element names too, so an aliased field
         // cannot slip past the refusal.
-        var writable = PermissionElementNames(BsonClassMap.LookupClassMap(typeof(T)));
+        var permissionNames = PermissionElementNames(BsonClassMap.LookupClassMap(typeof(T)));
         foreach (var writtenField in WrittenFields(rendered))
         {
             // Only the first path segment is compared. For example, "RolesAllowedToRead.0" and
             // "IdsAllowedToRead.$[x]" both count as writes to the whole permission array.
-            var leaf = writtenField.Split('.')[0];
-            if (writable.TryGetValue(leaf, out var bindingName))
+            var root = writtenField.Split('.')[0];
+            if (permissionNames.TryGetValue(root, out var propertyName))
             {
                 throw new InvalidOperationException(
-                    $"Updating '{bindingName}' on {typeof(T).Name} through the repository is refused because {nameof(MongoDbRepositoryOptions.RefusePermissionFieldWrites)} is enabled. Permission arrays are the security data.");
+                    $"Updating '{propertyName}' on {typeof(T).Name} through the repository is refused because {nameof(MongoDbRepositoryOptions.RefusePermissionFieldWrites)} is enabled. Permission arrays are the security data.");
             }
         }
     }

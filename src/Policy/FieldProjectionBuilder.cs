@@ -349,16 +349,13 @@ public class FieldProjectionBuilder : IFieldProjectionBuilder
 
         var schema = _schemaProvider.For(entityType);
         var paths = new List<string>();
-        // The mask is copied into a local because an 'in' parameter cannot be captured by the
-        // lambda below.
-        var effectiveMask = mask;
 
         CollectMemberPaths(projection.Body, projection.Parameters.FirstOrDefault(), paths);
 
         // Paths are matched against property paths, not stored field paths, because a lambda names
         // C# members. A path reads a denied field when it names it, a parent object holding it or a
         // part of it, and the whole entity, recorded as an empty path, reads every denied field.
-        var deniedPaths = effectiveMask.EnumerateDenied()
+        var deniedPaths = mask.EnumerateDenied()
             .Select(index => schema[index].PropertyPath)
             .ToHashSet(StringComparer.Ordinal);
         var offending = paths.Contains(string.Empty)

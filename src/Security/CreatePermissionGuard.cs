@@ -113,13 +113,13 @@ public sealed class CreatePermissionGuard : ICreatePermissionGuard
 
         // First pass with no settings lists, so a caller holding a system role is allowed without
         // reading the settings document.
-        var firstReasonNeedsRestrictions = _evaluator.Evaluate(
+        var systemRoleDecision = _evaluator.Evaluate(
             entityName,
             rolesAllowedToWrite: null,
             idsAllowedToWrite: null,
             roles,
             userId);
-        if (firstReasonNeedsRestrictions.Outcome == CreatePermissionOutcome.Allowed)
+        if (systemRoleDecision.Outcome == CreatePermissionOutcome.Allowed)
         {
             return null;
         }

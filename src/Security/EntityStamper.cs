@@ -140,7 +140,7 @@ public class EntityStamper : IEntityStamper
 
         // True if any one of the three lists is empty; a single missing list is enough to load the
         // settings.
-        var readTargetsAbsent = entity.RolesAllowedToRead.Length == 0
+        var roleTargetsAbsent = entity.RolesAllowedToRead.Length == 0
             || entity.RolesAllowedToUpdate.Length == 0
             || entity.RolesAllowedToDelete.Length == 0;
         var idTargetsAbsent = entity.IdsAllowedToRead.Length == 0
@@ -149,7 +149,7 @@ public class EntityStamper : IEntityStamper
 
         // Fetching read/update/delete lists is comparatively costly — skip it when the
         // caller has already supplied them in full.
-        if (!readTargetsAbsent && !idTargetsAbsent)
+        if (!roleTargetsAbsent && !idTargetsAbsent)
         {
             return;
         }

@@ -42,7 +42,7 @@ public sealed record FieldDescriptor(
 /// </summary>
 /// <remarks>
 /// <para>
-/// Instances are immutable, built once per entity type by <see cref="FieldSchemaBuilder"/>,
+/// Instances are immutable, built once per entity type by <see cref="FieldSchemaProvider"/>,
 /// and cached for the lifetime of the process. A schema deliberately contains no per-request
 /// state: visibility is decided while masks are being combined, not baked into the schema,
 /// because the schema cache is shared across every caller.

@@ -24,7 +24,7 @@ public sealed record FieldAccessExplanation(
     string Reason,
     IReadOnlyCollection<string> GrantingFeatures);
 
-/// <inheritdoc cref="IEffectivePermissionViewer"/>
+/// <summary>Each field's access for one operation and set of features, as ExplainAsync reports it.</summary>
 public sealed record EffectivePermissionView(
     string EntityName,
     FieldOperation Operation,

@@ -147,7 +147,7 @@ public readonly struct FieldMask : IEquatable<FieldMask>
             var count = 0;
             foreach (var word in _words)
             {
-                // Bits at or above Arity are never set by the shown construction paths, so
+                // Bits at or above Arity are never set by any way of building a mask, so
                 // popcount matches the field count.
                 count += BitOperations.PopCount(word);
             }

@@ -19,7 +19,8 @@ public sealed class EntityPolicyDocument
     public string? DefaultClassification { get; set; }
 
     /// <summary>
-    /// Read by code outside this file; nothing here gives it a meaning.
+    /// When true, applying the document removes the entity's stored field classifications and
+    /// grants that it does not declare.
     /// </summary>
     public bool Prune { get; set; }
 
